@@ -1,0 +1,122 @@
+using System;
+using Microsoft.VisualBasic.ApplicationServices;
+using Microsoft.VisualBasic.CompilerServices;
+
+
+namespace HttpServerRegistraion
+{
+    internal static class Module1
+    {
+        [STAThread()]
+        public static void Main(string[] cmdArgs)
+        {
+            string str = ProgramFilesx86() + @"\SellaVan\Work Time Recorder\WorkTimeRecorder.exe";
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = Conversions.ToString(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Everyone") } }.Start();
+            }
+            catch (Exception unused1)
+            {
+                ProjectData.SetProjectError(unused1);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                System.Diagnostics.Process process = new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = Conversions.ToString(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Все") } };
+                process.Start();
+                process.StartInfo.Arguments = System.Text.Encoding.Default.GetString(System.Text.Encoding.UTF8.GetBytes(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Все"));
+                process.Start();
+            }
+            catch (Exception unused2)
+            {
+                ProjectData.SetProjectError(unused2);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "httpcfg.exe", Arguments = Conversions.ToString(' ' + "set urlacl /u http://+:" + Conversions.ToString(43731) + "/ /a \"D:(A;;GXGW;;;WD)\"") } }.Start();
+            }
+            catch (Exception unused3)
+            {
+                ProjectData.SetProjectError(unused3);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" dir=in action=allow program=\"" + str + "\" enable=yes" } }.Start();
+            }
+            catch (Exception unused4)
+            {
+                ProjectData.SetProjectError(unused4);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set allowedprogram \"" + str + "\" \"WORKTIME RECORDER\" ENABLE" } }.Start();
+            }
+            catch (Exception unused5)
+            {
+                ProjectData.SetProjectError(unused5);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" protocol=UDP localport=43731 action=allow dir=IN" } }.Start();
+            }
+            catch (Exception unused6)
+            {
+                ProjectData.SetProjectError(unused6);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set add portopening TCP 43731 \"WORKTIME RECORDER\" ENABLE" } }.Start();
+            }
+            catch (Exception unused7)
+            {
+                ProjectData.SetProjectError(unused7);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\SellaVan\WorkTimeRecorder\";
+                if (!System.IO.Directory.Exists(path))
+                {
+                    System.IO.Directory.CreateDirectory(path);
+                }
+            }
+            catch (Exception unused8)
+            {
+                ProjectData.SetProjectError(unused8);
+                ProjectData.ClearProjectError();
+            }
+            try
+            {
+                string text = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\SellaVan\WorkTimeRecorder\";
+                var directorySecurity = System.IO.Directory.GetAccessControl(text);
+                var securityIdentifier = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
+                directorySecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(securityIdentifier, System.Security.AccessControl.FileSystemRights.ReadData | System.Security.AccessControl.FileSystemRights.WriteData | System.Security.AccessControl.FileSystemRights.AppendData | System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes | System.Security.AccessControl.FileSystemRights.ExecuteFile | System.Security.AccessControl.FileSystemRights.ReadAttributes | System.Security.AccessControl.FileSystemRights.WriteAttributes | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ReadPermissions | System.Security.AccessControl.FileSystemRights.Synchronize, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+                System.IO.Directory.SetAccessControl(text, directorySecurity);
+            }
+            catch (Exception unused9)
+            {
+                ProjectData.SetProjectError(unused9);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public static string ProgramFilesx86()
+        {
+            string result;
+            if (8 == System.IntPtr.Size || (!String.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
+            {
+                result = System.Environment.GetEnvironmentVariable("ProgramFiles(x86)");
+            }
+            else
+            {
+                result = System.Environment.GetEnvironmentVariable("ProgramFiles");
+            }
+            return result;
+        }
+    }
+}
