@@ -11,6 +11,8 @@ namespace HttpServerRegistraion.Tests
     {
         const string ProgramFilesX86 = @"C:\Program Files (x86)";
         static readonly string Root = FindRoot();
+        static readonly string Stubs = Path.Combine(Root, "stubs");
+        static readonly string MyAppExe = Path.Combine(Root, "src", "MyApp", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net48", "MyApp.exe");
         static readonly string DataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\SellaVan\WorkTimeRecorder\";
 
         static string FindRoot()
@@ -20,11 +22,10 @@ namespace HttpServerRegistraion.Tests
             return dir.FullName;
         }
 
-        static string[] Run(string stubs)
+        static string[] Run(string path)
         {
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            var start = new ProcessStartInfo("mono", Path.Combine(Root, "src", "MyApp", "bin", configuration, "net48", "MyApp.exe")) { RedirectStandardOutput = true };
-            start.Environment["PATH"] = stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            var start = new ProcessStartInfo("mono", MyAppExe) { RedirectStandardOutput = true };
+            start.Environment["PATH"] = path + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             start.Environment["ProgramFiles(x86)"] = ProgramFilesX86;
             using var process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
@@ -36,7 +37,7 @@ namespace HttpServerRegistraion.Tests
         [Fact]
         public void ReservesTheUrlForEveryone()
         {
-            string[] lines = Run(Path.Combine(Root, "stubs"));
+            string[] lines = Run(Stubs);
             Assert.Contains("netsh.exe http add urlacl url=http://+:43731/ user=Everyone", lines);
             Assert.Contains("netsh.exe http add urlacl url=http://+:43731/ user=Все", lines);
             Assert.Equal(3, lines.Count(l => l.StartsWith("netsh.exe http add urlacl url=http://+:43731/ user=")));
@@ -46,7 +47,7 @@ namespace HttpServerRegistraion.Tests
         [Fact]
         public void OpensTheFirewall()
         {
-            string[] lines = Run(Path.Combine(Root, "stubs"));
+            string[] lines = Run(Stubs);
             string program = ProgramFilesX86 + @"\SellaVan\Work Time Recorder\WorkTimeRecorder.exe";
             Assert.Contains("netsh.exe advfirewall firewall add rule name=WORKTIME RECORDER dir=in action=allow program=" + program + " enable=yes", lines);
             Assert.Contains("netsh.exe firewall set allowedprogram " + program + " WORKTIME RECORDER ENABLE", lines);
@@ -58,7 +59,7 @@ namespace HttpServerRegistraion.Tests
         public void CreatesTheDataFolder()
         {
             if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
-            Run(Path.Combine(Root, "stubs"));
+            Run(Stubs);
             Assert.True(Directory.Exists(DataFolder));
         }
 
@@ -66,7 +67,7 @@ namespace HttpServerRegistraion.Tests
         public void LaterStepsRunWithoutNetsh()
         {
             string onlyHttpcfg = Directory.CreateTempSubdirectory().FullName;
-            File.CreateSymbolicLink(Path.Combine(onlyHttpcfg, "httpcfg.exe"), Path.Combine(Root, "stubs", "httpcfg.exe"));
+            File.CreateSymbolicLink(Path.Combine(onlyHttpcfg, "httpcfg.exe"), Path.Combine(Stubs, "httpcfg.exe"));
             if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
             string[] lines = Run(onlyHttpcfg);
             Directory.Delete(onlyHttpcfg, true);
