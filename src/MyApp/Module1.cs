@@ -70,7 +70,7 @@ namespace HttpServerRegistraion
             }
             try
             {
-                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set add portopening TCP 43731 \"WORKTIME RECORDER\" ENABLE" } }.Start();
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall add portopening TCP 43731 \"WORKTIME RECORDER\" ENABLE" } }.Start();
             }
             catch (Exception unused7)
             {

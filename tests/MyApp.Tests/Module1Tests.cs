@@ -52,7 +52,7 @@ namespace HttpServerRegistraion.Tests
             Assert.Contains("netsh.exe advfirewall firewall add rule name=WORKTIME RECORDER dir=in action=allow program=" + program + " enable=yes", lines);
             Assert.Contains("netsh.exe firewall set allowedprogram " + program + " WORKTIME RECORDER ENABLE", lines);
             Assert.Contains("netsh.exe advfirewall firewall add rule name=WORKTIME RECORDER protocol=UDP localport=43731 action=allow dir=IN", lines);
-            Assert.Contains("netsh.exe firewall set add portopening TCP 43731 WORKTIME RECORDER ENABLE", lines);
+            Assert.Contains("netsh.exe firewall add portopening TCP 43731 WORKTIME RECORDER ENABLE", lines);
         }
 
         [Fact]
