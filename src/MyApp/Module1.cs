@@ -1,5 +1,4 @@
 using System;
-using Microsoft.VisualBasic.ApplicationServices;
 using Microsoft.VisualBasic.CompilerServices;
 
 
