@@ -12,7 +12,7 @@ namespace HttpServerRegistraion
             string str = ProgramFilesx86() + @"\SellaVan\Work Time Recorder\WorkTimeRecorder.exe";
             try
             {
-                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = Conversions.ToString(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Everyone") } }.Start();
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Everyone" } }.Start();
             }
             catch (Exception unused1)
             {
@@ -21,9 +21,9 @@ namespace HttpServerRegistraion
             }
             try
             {
-                System.Diagnostics.Process process = new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = Conversions.ToString(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Все") } };
+                System.Diagnostics.Process process = new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Все" } };
                 process.Start();
-                process.StartInfo.Arguments = System.Text.Encoding.Default.GetString(System.Text.Encoding.UTF8.GetBytes(' ' + "http add urlacl url=http://+:" + Conversions.ToString(43731) + "/ user=Все"));
+                process.StartInfo.Arguments = System.Text.Encoding.Default.GetString(System.Text.Encoding.UTF8.GetBytes(' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Все"));
                 process.Start();
             }
             catch (Exception unused2)
@@ -33,7 +33,7 @@ namespace HttpServerRegistraion
             }
             try
             {
-                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "httpcfg.exe", Arguments = Conversions.ToString(' ' + "set urlacl /u http://+:" + Conversions.ToString(43731) + "/ /a \"D:(A;;GXGW;;;WD)\"") } }.Start();
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "httpcfg.exe", Arguments = ' ' + "set urlacl /u http://+:" + 43731 + "/ /a \"D:(A;;GXGW;;;WD)\"" } }.Start();
             }
             catch (Exception unused3)
             {
