@@ -14,9 +14,9 @@ namespace HttpServerRegistraion
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Everyone" } }.Start();
             }
-            catch (Exception unused1)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused1);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -26,54 +26,54 @@ namespace HttpServerRegistraion
                 process.StartInfo.Arguments = System.Text.Encoding.Default.GetString(System.Text.Encoding.UTF8.GetBytes(' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Все"));
                 process.Start();
             }
-            catch (Exception unused2)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused2);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "httpcfg.exe", Arguments = ' ' + "set urlacl /u http://+:" + 43731 + "/ /a \"D:(A;;GXGW;;;WD)\"" } }.Start();
             }
-            catch (Exception unused3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused3);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" dir=in action=allow program=\"" + str + "\" enable=yes" } }.Start();
             }
-            catch (Exception unused4)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused4);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set allowedprogram \"" + str + "\" \"WORKTIME RECORDER\" ENABLE" } }.Start();
             }
-            catch (Exception unused5)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused5);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" protocol=UDP localport=43731 action=allow dir=IN" } }.Start();
             }
-            catch (Exception unused6)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused6);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall add portopening TCP 43731 \"WORKTIME RECORDER\" ENABLE" } }.Start();
             }
-            catch (Exception unused7)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused7);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -84,9 +84,9 @@ namespace HttpServerRegistraion
                     System.IO.Directory.CreateDirectory(path);
                 }
             }
-            catch (Exception unused8)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused8);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
             try
@@ -97,9 +97,9 @@ namespace HttpServerRegistraion
                 directorySecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(securityIdentifier, System.Security.AccessControl.FileSystemRights.ReadData | System.Security.AccessControl.FileSystemRights.WriteData | System.Security.AccessControl.FileSystemRights.AppendData | System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes | System.Security.AccessControl.FileSystemRights.ExecuteFile | System.Security.AccessControl.FileSystemRights.ReadAttributes | System.Security.AccessControl.FileSystemRights.WriteAttributes | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ReadPermissions | System.Security.AccessControl.FileSystemRights.Synchronize, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
                 System.IO.Directory.SetAccessControl(text, directorySecurity);
             }
-            catch (Exception unused9)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(unused9);
+                ProjectData.SetProjectError(ex);
                 ProjectData.ClearProjectError();
             }
         }
