@@ -9,7 +9,7 @@ namespace HttpServerRegistraion
         [STAThread()]
         public static void Main(string[] cmdArgs)
         {
-            string str = ProgramFilesx86() + @"\SellaVan\Work Time Recorder\WorkTimeRecorder.exe";
+            string programPath = ProgramFilesx86() + @"\SellaVan\Work Time Recorder\WorkTimeRecorder.exe";
             try
             {
                 new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "http add urlacl url=http://+:" + 43731 + "/ user=Everyone" } }.Start();
@@ -42,7 +42,7 @@ namespace HttpServerRegistraion
             }
             try
             {
-                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" dir=in action=allow program=\"" + str + "\" enable=yes" } }.Start();
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "advfirewall firewall add rule name=\"WORKTIME RECORDER\" dir=in action=allow program=\"" + programPath + "\" enable=yes" } }.Start();
             }
             catch (Exception ex)
             {
@@ -51,7 +51,7 @@ namespace HttpServerRegistraion
             }
             try
             {
-                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set allowedprogram \"" + str + "\" \"WORKTIME RECORDER\" ENABLE" } }.Start();
+                new System.Diagnostics.Process() { StartInfo = { UseShellExecute = false, CreateNoWindow = true, FileName = "netsh.exe", Arguments = ' ' + "firewall set allowedprogram \"" + programPath + "\" \"WORKTIME RECORDER\" ENABLE" } }.Start();
             }
             catch (Exception ex)
             {
@@ -91,11 +91,11 @@ namespace HttpServerRegistraion
             }
             try
             {
-                string text = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\SellaVan\WorkTimeRecorder\";
-                var directorySecurity = System.IO.Directory.GetAccessControl(text);
+                string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\SellaVan\WorkTimeRecorder\";
+                var directorySecurity = System.IO.Directory.GetAccessControl(path);
                 var securityIdentifier = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
                 directorySecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(securityIdentifier, System.Security.AccessControl.FileSystemRights.ReadData | System.Security.AccessControl.FileSystemRights.WriteData | System.Security.AccessControl.FileSystemRights.AppendData | System.Security.AccessControl.FileSystemRights.ReadExtendedAttributes | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes | System.Security.AccessControl.FileSystemRights.ExecuteFile | System.Security.AccessControl.FileSystemRights.ReadAttributes | System.Security.AccessControl.FileSystemRights.WriteAttributes | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ReadPermissions | System.Security.AccessControl.FileSystemRights.Synchronize, System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit, System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
-                System.IO.Directory.SetAccessControl(text, directorySecurity);
+                System.IO.Directory.SetAccessControl(path, directorySecurity);
             }
             catch (Exception ex)
             {
